@@ -97,10 +97,10 @@ class Fenster : Form {
         this.StartPosition = FormStartPosition.Manual;
         this.MinimumSize = new Size(480, 320);
         try { this.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
+        ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "fendarex_live_dashboard");
         LageLaden();
 
         web = new WebView2();
-        ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "fendarex_live_dashboard");
 
         hinweis = new Label();
         hinweis.Dock = DockStyle.Fill;
